@@ -74,7 +74,7 @@ internal static class BrandFont
             return new Font(
                 FontFamilies.Monospace,
                 size,
-                medium ? FontStyle.Bold : FontStyle.Normal,
+                medium ? FontStyle.Bold : FontStyle.None,
                 FontDecoration.None);
         }
         catch

@@ -1,5 +1,6 @@
 using Rhino;
 using Rhino.Commands;
+using Rhino.Input;
 using Rhino.UI;
 
 namespace RhinoCollab.Plugin
@@ -24,6 +25,51 @@ namespace RhinoCollab.Plugin
                 Panels.OpenPanel(CollabPanelControl.PanelId);
             }
             return Result.Success;
+        }
+    }
+
+    /// <summary>
+    /// Command to sign in and join a project by its name
+    /// </summary>
+    public class CollabConnectCommand : Command
+    {
+        public override string EnglishName => "CollabConnect";
+
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        {
+            var plugin = RhinoCollabPlugin.Instance;
+            if (plugin == null) return Result.Failure;
+
+            string serverUrl = "", email = "", password = "", projectName = "";
+            if (RhinoGet.GetString("Server URL", false, ref serverUrl) != Result.Success
+                || RhinoGet.GetString("Email", false, ref email) != Result.Success
+                || RhinoGet.GetString("Password", false, ref password) != Result.Success
+                || RhinoGet.GetString("Project name", false, ref projectName) != Result.Success)
+                return Result.Cancel;
+            serverUrl = serverUrl.TrimEnd('/');
+
+            try
+            {
+                // The async work runs off the UI thread, so waiting for it here cannot deadlock a
+                // UI thread that has a synchronization context.
+                var connection = plugin.Connection;
+                var login = Task.Run(() => connection.LoginAsync(serverUrl, email, password)).GetAwaiter().GetResult();
+                var projects = Task.Run(() => connection.FetchProjectsAsync(serverUrl, login.Token)).GetAwaiter().GetResult();
+                var project = projects.FirstOrDefault(p => p.Name == projectName);
+                if (project == null)
+                {
+                    RhinoApp.WriteLine($"[RhinoCollab] No project named \"{projectName}\". Projects: " + string.Join(", ", projects.Select(p => p.Name)));
+                    return Result.Failure;
+                }
+                Task.Run(() => plugin.JoinProjectAsync(serverUrl, login.Token, project)).GetAwaiter().GetResult();
+                RhinoApp.WriteLine($"[RhinoCollab] Joined \"{project.Name}\" as {login.Name}.");
+                return Result.Success;
+            }
+            catch (Exception ex)
+            {
+                RhinoApp.WriteLine("[RhinoCollab] " + ex.Message);
+                return Result.Failure;
+            }
         }
     }
 

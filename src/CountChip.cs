@@ -22,7 +22,7 @@ public class CountChip : Drawable
 
     private static readonly Color Fill = DesignTokens.BgRaised;
     private static readonly Color Txt = DesignTokens.TextSecondary;
-    private readonly Font _font = BrandFont.Mono(9, bold: true);
+    private readonly Font _font = BrandFont.Mono(9, medium: true);
 
     public CountChip(int count = 0)
     {

@@ -115,7 +115,7 @@ public class LiveStatusBar : Drawable
         g.DrawPath(new Pen(Alpha(accent, 90), 1f), card);
 
         var dotColor = _pulseDim ? Dim(accent, 0.50f) : accent;
-        var label = BrandFont.Text(11f, bold: true);
+        var label = BrandFont.Text(11f, semibold: true);
         var detail = BrandFont.Text(10f);
         const float left = 16f;
 

@@ -60,7 +60,7 @@ internal sealed class MonoProgressBar : Drawable
 
                 g.DrawText(BrandFont.Text(9), DesignTokens.TextSecondary, 0, 0, _caption!);
             }
-            var pctFont = BrandFont.Mono(9, bold: true);
+            var pctFont = BrandFont.Mono(9, medium: true);
             string pct = $"{(int)Math.Round(f * 100)}%";
             var sz = g.MeasureString(pctFont, pct);
             g.DrawText(pctFont, DesignTokens.TextSecondary, w - sz.Width, 0, pct);

@@ -1,4 +1,3 @@
-using Eto.Forms;
 using Rhino;
 using Rhino.Commands;
 using Rhino.UI;

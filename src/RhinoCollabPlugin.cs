@@ -173,6 +173,23 @@ namespace RhinoCollab.Plugin
             }
         }
 
+        /// <summary>
+        /// Binds the active document and joins the project: the one join CollabConnect and
+        /// CollabForm share. The server's replay and OnReplayCompleted do the rest.
+        /// </summary>
+        public async Task JoinProjectAsync(string serverUrl, string token, ProjectInfo project)
+        {
+            ResetSyncState();
+            SetConnectedDocument(RhinoDoc.ActiveDoc);
+            SeedMappingsFromDoc();
+            // A disconnect unhooks the layout poll, so each join hooks it again, once.
+            StopLayoutPolling();
+            StartLayoutPolling();
+            await Connection.ConnectAsync(serverUrl, token);
+            Connection.CurrentProjectName = project.Name;
+            await Connection.JoinProjectAsync(project.Id);
+        }
+
         private bool IsConnectedDocument(RhinoDoc doc)
         {
             // Without a bound document, no document counts as connected, so no local changes are

@@ -47,7 +47,7 @@ public class UserCardView : Drawable
         float avTop = (h - av) / 2f;
         var avatarPath = GraphicsPath.GetRoundRect(new RectangleF(0, avTop, av, av), 5f);
         g.FillPath(_avatar, avatarPath);
-        var initFont = BrandFont.Text(12, bold: true);
+        var initFont = BrandFont.Text(12, semibold: true);
         var initSize = g.MeasureString(initFont, _initial);
         g.DrawText(initFont, Colors.White, 0 + (av - initSize.Width) / 2f, avTop + (av - initSize.Height) / 2f, _initial);
 
@@ -55,7 +55,7 @@ public class UserCardView : Drawable
         float rightLimit = w;
         if (!string.IsNullOrEmpty(_role))
         {
-            var roleFont = BrandFont.Text(8, bold: true);
+            var roleFont = BrandFont.Text(8, semibold: true);
             string roleText = _role.ToUpperInvariant();
             var rs = g.MeasureString(roleFont, roleText);
             float padX = 7f, badgeH = 18f;
@@ -77,7 +77,7 @@ public class UserCardView : Drawable
         }
 
         float textLeft = av + 10f;           // Text starts 10px right of the avatar
-        var font = BrandFont.Text(12, bold: true);
+        var font = BrandFont.Text(12, semibold: true);
         var sub = BrandFont.Text(10);
         // Line heights are measured on "Xg" rather than the real text so ascender and descender
         // space stays the same whatever the name is.

@@ -9,7 +9,7 @@ namespace RhinoCollab.Plugin;
 /// user as a small avatar/name/status/role row.
 /// </summary>
 [System.Runtime.InteropServices.Guid("A1B2C3D4-E5F6-4A7B-8C9D-0E1F2A3B4C5D")]
-public class CollabDockedPanel : Panel
+public class CollabPanelControl : Panel
 {
     // Palette
     private static readonly Color Prism = Color.FromArgb(75, 101, 245, 255);
@@ -37,9 +37,9 @@ public class CollabDockedPanel : Panel
     private readonly StackLayout _connBar;
     private bool _subscribed;
 
-    public static Guid PanelId => typeof(CollabDockedPanel).GUID;
+    public static Guid PanelId => typeof(CollabPanelControl).GUID;
 
-    public CollabDockedPanel(uint documentSerialNumber = 0)
+    public CollabPanelControl(uint documentSerialNumber = 0)
     {
         _documentSerialNumber = documentSerialNumber;
 
@@ -83,8 +83,7 @@ public class CollabDockedPanel : Panel
             return;
         }
 
-        // This falls back to the plugin's own connection, but Refresh reads only Sync.Connection.
-        var conn = RhinoCollabPlugin.Instance?.Sync?.Connection ?? RhinoCollabPlugin.Instance?.Connection;
+        var conn = RhinoCollabPlugin.Instance?.Connection;
         if (conn == null)
         {
             return;
@@ -109,8 +108,8 @@ public class CollabDockedPanel : Panel
         // _userListLayout are reused and re-added after this clear, so each appears exactly once.
         _content.Items.Clear();
 
-        var conn = RhinoCollabPlugin.Instance?.Sync?.Connection;
-        var sync = RhinoCollabPlugin.Instance?.Sync;
+        var conn = RhinoCollabPlugin.Instance?.Connection;
+        var plugin = RhinoCollabPlugin.Instance;
 
         // Check if our document is connected
         var isOurs = false;
@@ -122,12 +121,12 @@ public class CollabDockedPanel : Panel
                 {
                     // This reads a private field by name. If the field is renamed or missing,
                     // GetField returns null and the panel shows "Not connected".
-                    var serialField = typeof(SyncEngine).GetField("_connectedDocSerialNumber", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                    var serialField = typeof(RhinoCollabPlugin).GetField("_connectedDocSerialNumber", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
                     if (serialField != null)
                     {
                         // The unboxing cast throws if the field is not a uint. The catch below
                         // then leaves isOurs false.
-                        isOurs = (uint)serialField.GetValue(sync)! == _documentSerialNumber;
+                        isOurs = (uint)serialField.GetValue(plugin)! == _documentSerialNumber;
                     }
                 }
                 catch
