@@ -152,16 +152,25 @@ public class CollabHub(Store store) : Hub
         await Others(me).SendAsync("ObjectLocked", info.DeepClone());
     }
 
+    /// <summary>Only the connection that holds the lock releases it.</summary>
     public async Task UnlockObject(string objectId)
     {
         var me = Me;
         if (me == null) return;
-        lock (store.Sync) store.ProjectLocks(me.ProjectId).Remove(objectId);
+        lock (store.Sync)
+        {
+            var locks = store.ProjectLocks(me.ProjectId);
+            if (!locks.TryGetValue(objectId, out var held) || held.ConnectionId != me.ConnectionId) return;
+            locks.Remove(objectId);
+        }
         await Others(me).SendAsync("ObjectUnlocked", objectId);
     }
 
-    /// <summary>Layers and layouts are found by name, or by the old name on a rename; what goes on carries the sender.</summary>
-    private Task Named(string method, JsonObject data, string nameKey, string oldNameKey, Func<ProjectState, List<JsonObject>> list, bool remove = false) =>
+    /// <summary>
+    /// Layers and layouts are found by name, or by the old name on a rename: an add keeps one that
+    /// is already there. What goes on carries the sender.
+    /// </summary>
+    private Task Named(string method, JsonObject data, string nameKey, string oldNameKey, Func<ProjectState, List<JsonObject>> list) =>
         Keep(method, data, (p, me) =>
         {
             data["username"] = me.Info["username"]!.DeepClone();
@@ -169,17 +178,17 @@ public class CollabHub(Store store) : Hub
             var items = list(p);
             var name = (string?)data[oldNameKey] ?? (string?)data[nameKey];
             var index = items.FindIndex(i => (string?)i[nameKey] == name);
-            if (remove) { if (index >= 0) items.RemoveAt(index); }
-            else if (index >= 0) items[index] = (JsonObject)data.DeepClone();
-            else items.Add((JsonObject)data.DeepClone());
+            if (method.EndsWith("Deleted")) { if (index >= 0) items.RemoveAt(index); }
+            else if (index < 0) items.Add((JsonObject)data.DeepClone());
+            else if (method.EndsWith("Modified")) items[index] = (JsonObject)data.DeepClone();
         });
 
     public Task LayerAdded(JsonObject data) => Named("LayerAdded", data, "layerName", "layerName", p => p.Layers);
     public Task LayerModified(JsonObject data) => Named("LayerModified", data, "layerName", "oldLayerName", p => p.Layers);
-    public Task LayerDeleted(JsonObject data) => Named("LayerDeleted", data, "layerName", "layerName", p => p.Layers, remove: true);
+    public Task LayerDeleted(JsonObject data) => Named("LayerDeleted", data, "layerName", "layerName", p => p.Layers);
     public Task LayoutAdded(JsonObject data) => Named("LayoutAdded", data, "name", "name", p => p.Layouts);
     public Task LayoutModified(JsonObject data) => Named("LayoutModified", data, "name", "oldName", p => p.Layouts);
-    public Task LayoutDeleted(JsonObject data) => Named("LayoutDeleted", data, "name", "name", p => p.Layouts, remove: true);
+    public Task LayoutDeleted(JsonObject data) => Named("LayoutDeleted", data, "name", "name", p => p.Layouts);
 
     public async Task CameraUpdated(JsonObject data)
     {

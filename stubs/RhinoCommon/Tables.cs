@@ -184,6 +184,13 @@ namespace Rhino.DocObjects.Tables
             stored.Id = old.Id;
             _layers[layerIndex] = stored;
             RhinoDoc.RaiseLayer(new LayerTableEventArgs(_doc, LayerTableEventType.Modified, old.Duplicate(), stored.Duplicate()));
+            // Hiding or locking a layer deselects its objects.
+            if ((old.IsVisible && !stored.IsVisible) || (!old.IsLocked && stored.IsLocked))
+            {
+                var deselected = _doc.Objects.Where(o => o.Attributes.LayerIndex == layerIndex && o.IsSelected(false) > 0).ToArray();
+                foreach (var obj in deselected) obj.Selected = false;
+                if (deselected.Length > 0) RhinoDoc.RaiseSelection(_doc, false, deselected);
+            }
             return true;
         }
 
