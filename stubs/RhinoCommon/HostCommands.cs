@@ -16,9 +16,12 @@ namespace Rhino.Commands
             return RhinoGet.GetString(prompt, true, ref answer) == Result.Success ? answer : null;
         }
 
-        protected static double[] Numbers(string prompt)
+        /// <summary>An optional answer is taken only from the words typed after the command.</summary>
+        protected static string OptionalWord(string prompt) => RhinoGet.Words.Count > 0 ? Word(prompt) : null;
+
+        protected static double[] Numbers(string prompt, bool optional = false)
         {
-            var word = Word(prompt);
+            var word = optional ? OptionalWord(prompt) : Word(prompt);
             return word?.Split(',').Select(n => double.Parse(n, CultureInfo.InvariantCulture)).ToArray();
         }
 
@@ -164,7 +167,7 @@ namespace Rhino.Commands
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var layer = new Layer { Name = Word("Name") };
-            var parent = Word("Parent (optional)");
+            var parent = OptionalWord("Parent");
             if (parent != null)
             {
                 var parentIndex = doc.Layers.FindByFullPath(parent, -1);
@@ -231,7 +234,7 @@ namespace Rhino.Commands
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
             var name = Word("Name");
-            var size = Numbers("Width,height (optional)");
+            var size = Numbers("Width,height", optional: true);
             if (size != null) doc.Views.AddPageView(name, size[0], size[1]);
             else doc.Views.AddPageView(name);
             return Result.Success;
