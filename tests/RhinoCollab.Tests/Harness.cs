@@ -88,8 +88,11 @@ public abstract class HostTest : IDisposable
 
     protected Peer JoinPeer(string user = "bob", string project = "Tower") => Peer.Join(Server.Url, user, project);
 
-    public virtual void Dispose()
+    public void Dispose()
     {
+        // Unbound first: a stop while reconnecting may close with an error, which would start the
+        // plugin's save-and-close on the next test's document.
+        Plugin.SetConnectedDocument(null);
         Task.Run(() => Plugin.Connection.DisconnectAsync()).Wait();
         Pump(() => false, 0.2);
         foreach (var doc in RhinoDoc.OpenDocuments()) doc.Close();
