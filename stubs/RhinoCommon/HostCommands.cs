@@ -40,6 +40,13 @@ namespace Rhino.Commands
             return index;
         }
 
+        /// <summary>The page view named by the next answer, or null.</summary>
+        protected static Display.RhinoPageView Page(RhinoDoc doc)
+        {
+            var name = Word("Layout");
+            return doc.Views.GetPageViews().FirstOrDefault(p => p.PageName == name);
+        }
+
         protected static Result ModifyLayer(RhinoDoc doc, Action<Layer> change)
         {
             var index = LayerIndex(doc, "Layer");
@@ -246,7 +253,7 @@ namespace Rhino.Commands
         public override string EnglishName => "ResizeLayout";
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            var page = doc.Views.GetPageViews().FirstOrDefault(p => p.PageName == Word("Layout"));
+            var page = Page(doc);
             var size = Numbers("Width,height");
             if (page == null) return Result.Failure;
             page.PageWidth = size[0];
@@ -260,7 +267,7 @@ namespace Rhino.Commands
         public override string EnglishName => "CloseLayout";
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            var page = doc.Views.GetPageViews().FirstOrDefault(p => p.PageName == Word("Layout"));
+            var page = Page(doc);
             page?.Close();
             return page != null ? Result.Success : Result.Failure;
         }

@@ -59,7 +59,6 @@ namespace Rhino.DocObjects.Tables
             var replacement = new RhinoObject(_doc, geometry.Duplicate(), old.Attributes.Duplicate()) { Selected = old.Selected };
             _objects[_objects.IndexOf(old)] = replacement;
             old.Deleted = true;
-            _doc.Modified = true;
             RhinoDoc.RaiseReplace(new RhinoReplaceObjectEventArgs(old, replacement));
             RhinoDoc.RaiseDelete(old);
             RhinoDoc.RaiseAdd(replacement);
