@@ -92,7 +92,7 @@ public abstract class HostTest : IDisposable
     {
         // Unbound first: a stop while reconnecting may close with an error, which would start the
         // plugin's save-and-close on the next test's document.
-        Plugin.SetConnectedDocument(null);
+        Plugin.SetConnectedDocument(null!);
         Task.Run(() => Plugin.Connection.DisconnectAsync()).Wait();
         Pump(() => false, 0.2);
         foreach (var doc in RhinoDoc.OpenDocuments()) doc.Close();

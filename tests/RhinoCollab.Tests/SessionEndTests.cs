@@ -58,8 +58,8 @@ public class SessionEndTests(HostFixture host) : HostTest(host)
     {
         Connect();
         Server.Stop();
-        Assert.True(Pump(() => Plugin.Connection.IsReconnecting));
-        Assert.Contains("[RhinoCollab] Reconnecting", Printed);
+        // The state turns before the Reconnecting event that prints the line.
+        Assert.True(Pump(() => Printed.Contains("[RhinoCollab] Reconnecting")));
 
         var connection = Plugin.Connection;
         var line = new Curve(new[] { new Point3d(0, 0, 0), new Point3d(1, 0, 0) }).ToJSON(null);
