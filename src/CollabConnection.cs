@@ -46,7 +46,8 @@ public class CollabConnection : IAsyncDisposable
     /// </summary>
     private async Task FlushQueueAsync()
     {
-        while (_pendingOps.TryDequeue(out var op))
+        // Each item is taken off the queue only after its send, so one that fails stays first.
+        while (_pendingOps.TryPeek(out var op))
         {
             try
             {
@@ -97,9 +98,11 @@ public class CollabConnection : IAsyncDisposable
             }
             catch
             {
-                // If flush fails while reconnecting, stop and leave remaining items in queue
-                if (IsReconnecting) { _pendingOps.Enqueue(op); break; }
+                // If flush fails once the link is down, stop and leave this and the remaining items
+                // in queue
+                if (!IsConnected) break;
             }
+            _pendingOps.TryDequeue(out _);
         }
     }
 
@@ -279,6 +282,8 @@ public class CollabConnection : IAsyncDisposable
 
     public async Task ConnectAsync(string serverUrl, string token)
     {
+        // A connection from an earlier call is stopped first, so it raises no more events.
+        if (_connection != null) await DisconnectAsync();
         _serverUrl = serverUrl;
         _token = token;
 
@@ -662,8 +667,7 @@ public class CollabConnection : IAsyncDisposable
         MyIdentity = null;
         CurrentProjectId = null;
         CurrentProjectName = null;
-        // Unlike the SignalR handlers, this Clear does not take the OnlineUsers lock.
-        OnlineUsers.Clear();
+        lock (OnlineUsers) { OnlineUsers.Clear(); }
         ConnectionState = "Disconnected";
 
         // Pending edits are discarded on an explicit disconnect, so they are never replayed into a

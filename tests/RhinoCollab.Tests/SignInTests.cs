@@ -24,6 +24,14 @@ public class SignInTests(HostFixture host) : HostTest(host)
         var obj = Doc.Objects.Single();
         Assert.Equal(5, obj.Geometry.GetBoundingBox(true).Max.X);
         Assert.Equal("Walls", Doc.Layers[obj.Attributes.LayerIndex].Name);
+
+        // Signing in again replaces the connection: the old one is not left to be kicked.
+        Run($"CollabConnect {Server.Url} alice@example.com alice-pass Tower");
+        Assert.True(Pump(() => Printed.Count(l => l == "[RhinoCollab] Sync reconciliation complete.") == 2));
+        Pump(() => false, 1);
+        Assert.True(Plugin.Connection.IsConnected);
+        Assert.Contains(Doc, Rhino.RhinoDoc.OpenDocuments());
+        Assert.Single(Doc.Objects);
     }
 
     [Fact]
