@@ -36,6 +36,8 @@ public class CollabPanelControl : Panel
     private readonly Label _projectLabel;
     private readonly StackLayout _connBar;
     private bool _subscribed;
+    private Action<string>? _onStatusChanged;
+    private Action<UserInfo>? _onUserChanged;
 
     public static Guid PanelId => typeof(CollabPanelControl).GUID;
 
@@ -95,10 +97,26 @@ public class CollabPanelControl : Panel
 
         // Connection events can fire off the UI thread, so every refresh is marshalled onto it
         // before touching controls.
-        conn.ConnectionStatusChanged += _ => Rhino.RhinoApp.InvokeOnUiThread(Refresh);
-        conn.UserJoined += _ => Rhino.RhinoApp.InvokeOnUiThread(Refresh);
-        conn.UserLeft += _ => Rhino.RhinoApp.InvokeOnUiThread(Refresh);
-        conn.UserIdentityReceived += _ => Rhino.RhinoApp.InvokeOnUiThread(Refresh);
+        // They are kept so that Dispose can detach them.
+        _onStatusChanged = _ => Rhino.RhinoApp.InvokeOnUiThread(Refresh);
+        _onUserChanged = _ => Rhino.RhinoApp.InvokeOnUiThread(Refresh);
+        conn.ConnectionStatusChanged += _onStatusChanged;
+        conn.UserJoined += _onUserChanged;
+        conn.UserLeft += _onUserChanged;
+        conn.UserIdentityReceived += _onUserChanged;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        var conn = RhinoCollabPlugin.Instance?.Connection;
+        if (_subscribed && conn != null)
+        {
+            conn.ConnectionStatusChanged -= _onStatusChanged;
+            conn.UserJoined -= _onUserChanged;
+            conn.UserLeft -= _onUserChanged;
+            conn.UserIdentityReceived -= _onUserChanged;
+        }
+        base.Dispose(disposing);
     }
 
     public void Refresh()
@@ -164,7 +182,7 @@ public class CollabPanelControl : Panel
             _connLabel.TextColor = StatusGreen;
             _connDetail.Text = "Real-time sync active";
             _connDetail.TextColor = TextDim;
-            _connBar.BackgroundColor = Color.FromArgb(15, 34, 197, 94);
+            _connBar.BackgroundColor = Color.FromArgb(34, 197, 94, 15);
         }
         else if (connState == "Reconnecting")
         {
@@ -172,7 +190,7 @@ public class CollabPanelControl : Panel
             _connLabel.TextColor = StatusAmber;
             _connDetail.Text = "Connection unstable...";
             _connDetail.TextColor = StatusAmber;
-            _connBar.BackgroundColor = Color.FromArgb(20, 234, 179, 8);
+            _connBar.BackgroundColor = Color.FromArgb(234, 179, 8, 20);
         }
         else
         {
@@ -180,7 +198,7 @@ public class CollabPanelControl : Panel
             _connLabel.TextColor = StatusRed;
             _connDetail.Text = "Sync paused";
             _connDetail.TextColor = StatusRed;
-            _connBar.BackgroundColor = Color.FromArgb(20, 239, 68, 68);
+            _connBar.BackgroundColor = Color.FromArgb(239, 68, 68, 20);
         }
         _content.Items.Add(_connBar);
 

@@ -112,7 +112,7 @@ public class LiveStatusBar : Drawable
         g.FillPath(DesignTokens.BgSurface, card);
         // Alpha 15 of 255 lays roughly a 6% accent tint over the surface.
         g.FillPath(Alpha(accent, 15), card);
-        g.DrawPath(new Pen(Alpha(accent, 90), 1f), card);
+        using (var cardPen = new Pen(Alpha(accent, 90), 1f)) g.DrawPath(cardPen, card);
 
         var dotColor = _pulseDim ? Dim(accent, 0.50f) : accent;
         var label = BrandFont.Text(11f, semibold: true);
@@ -159,7 +159,7 @@ public class LiveStatusBar : Drawable
             }
             var border = danger;
             var labelClr = danger;
-            g.DrawPath(new Pen(border, 1f), bp);
+            using (var borderPen = new Pen(border, 1f)) g.DrawPath(borderPen, bp);
             g.DrawText(btnFont, labelClr, x + 14f, y + (30f - bm.Height) / 2f, btnText);
         }
         else
@@ -167,7 +167,7 @@ public class LiveStatusBar : Drawable
 
             var border = DesignTokens.BorderStrong;
             var labelClr = DesignTokens.TextTertiary;
-            g.DrawPath(new Pen(border, 1f), bp);
+            using (var borderPen = new Pen(border, 1f)) g.DrawPath(borderPen, bp);
             g.DrawText(btnFont, labelClr, x + 14f, y + (30f - bm.Height) / 2f, btnText);
         }
     }

@@ -141,6 +141,6 @@ public class ProjectListView : Drawable
         }
 
         g.ResetClip();
-        g.DrawPath(new Pen(DesignTokens.BorderSubtle, 1f), card);
+        using (var pen = new Pen(DesignTokens.BorderSubtle, 1f)) g.DrawPath(pen, card);
     }
 }

@@ -30,7 +30,7 @@ internal sealed class RoundedBox : Drawable
             var path = GraphicsPath.GetRoundRect(rect, r);
 
             g.FillPath(DesignTokens.BgSunken, path);
-            g.DrawPath(new Pen(DesignTokens.BorderDefault, 1), path);
+            using (var pen = new Pen(DesignTokens.BorderDefault, 1)) g.DrawPath(pen, path);
         }
 
         // Runs after the frame so Paint handlers draw over it.

@@ -113,7 +113,7 @@ internal sealed class RoundedField : Drawable
             var r = Math.Min(5f, h / 2f);
             var path = GraphicsPath.GetRoundRect(rect, r);
             g.FillPath(DesignTokens.BgSunken, path);
-            g.DrawPath(new Pen(DesignTokens.BorderDefault, 1), path);
+            using (var pen = new Pen(DesignTokens.BorderDefault, 1)) g.DrawPath(pen, path);
         }
 
         base.OnPaint(e);

@@ -54,7 +54,7 @@ internal static class SyncMark
             // Very small sizes can leave no ring radius once the stroke is taken off, so only the
             // badge is drawn.
             if (radius <= 0) return;
-            var pen = new Pen(DesignTokens.BgApp, stroke) { LineCap = PenLineCap.Round };
+            using var pen = new Pen(DesignTokens.BgApp, stroke) { LineCap = PenLineCap.Round };
             // Two arcs of 180 minus the gap leave exactly two equal gaps around the circle.
             float sweep = 180f - GapDegrees;        // 158°
             var box = new RectangleF(cx - radius, cy - radius, radius * 2f, radius * 2f);

@@ -71,7 +71,7 @@ public class UserCardView : Drawable
             }
             else
             {
-                g.DrawPath(new Pen(DesignTokens.BorderStrong), badgePath);
+                using (var pen = new Pen(DesignTokens.BorderStrong)) g.DrawPath(pen, badgePath);
                 g.DrawText(roleFont, DesignTokens.TextTertiary, bx + padX, by + (badgeH - rs.Height) / 2f, roleText);
             }
         }
