@@ -506,6 +506,7 @@ public class SyncEngine
     private void OnDeselectAllObjects(object? sender, RhinoDeselectAllObjectsEventArgs e)
     {
         if (!Connection.IsConnected || _receiving) return;
+        if (!IsConnectedDocument(e.Document)) return;
 
         // If we're programmatically deselecting objects (to display locks), skip sending lock messages
         if (_suppressLocks) return;
@@ -1547,6 +1548,10 @@ public class SyncEngine
         var geometry = localObj.Geometry.Duplicate();
         var currentLayer = localObj.Document?.Layers[localObj.Attributes.LayerIndex];
         string? layerName = currentLayer?.FullPath;
+        // A block instance goes as an instance reference, as OnAddRhinoObject sends it.
+        string? instJson = localObj is InstanceObject iUndeleted && iUndeleted.InstanceDefinition != null
+            ? SerializeInstance(EnsureDefinitionSynced(iUndeleted.InstanceDefinition, localObj.Document), ((InstanceReferenceGeometry)localObj.Geometry).Xform)
+            : null;
 
         // An undeleted object is sent as a fresh add under its own GUID string.
         string remoteId = localObjId.ToString();
@@ -1555,7 +1560,7 @@ public class SyncEngine
 
         _ = Task.Run(async () =>
         {
-            string json = geometry.ToJSON(null) ?? "";
+            string json = instJson ?? geometry.ToJSON(null) ?? "";
             if (string.IsNullOrEmpty(json)) return;
 
             var data = new RhinoObjectData
@@ -1675,10 +1680,14 @@ public class SyncEngine
         string objectType = e.RhinoObject.ObjectType.ToString();
         var geometry = e.RhinoObject.Geometry.Duplicate();
         string? layerName = e.Document?.Layers[e.NewAttributes.LayerIndex]?.FullPath;
+        // A block instance goes as an instance reference, as OnReplaceRhinoObject sends it.
+        string? instJson = e.RhinoObject is InstanceObject iMoved && iMoved.InstanceDefinition != null
+            ? SerializeInstance(EnsureDefinitionSynced(iMoved.InstanceDefinition, e.Document), ((InstanceReferenceGeometry)e.RhinoObject.Geometry).Xform)
+            : null;
 
         _ = Task.Run(async () =>
         {
-            string json = geometry.ToJSON(null) ?? "";
+            string json = instJson ?? geometry.ToJSON(null) ?? "";
             if (string.IsNullOrEmpty(json)) return;
             var data = new RhinoObjectData
             {
@@ -2219,8 +2228,8 @@ public class SyncEngine
 
         RhinoApp.InvokeOnUiThread(() =>
         {
-            // When no document is registered, the active document receives the transform.
-            RhinoDoc? doc = _connectedDocSerialNumber != 0 ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber) : RhinoDoc.ActiveDoc;
+            // Only the registered document receives the transform.
+            RhinoDoc? doc = GetConnectedDoc();
             if (doc == null) return;
 
             var xform = Transform.Identity;
@@ -2253,11 +2262,17 @@ public class SyncEngine
                             Transform newXf = xform * irg.Xform;
                             int defIndex = iobj.InstanceDefinition.Index;
                             var attrs = rhinoObj.Attributes.Duplicate();
-                            // The new instance keeps the old object's id and attributes, so
-                            // mappings and locks stay valid.
+                            // The new instance asks for the old object's id and keeps its
+                            // attributes; the mappings follow the id it gets.
                             attrs.ObjectId = localId;
                             doc.Objects.Delete(rhinoObj, true);
-                            doc.Objects.AddInstanceObject(defIndex, newXf, attrs);
+                            Guid newInstanceId = doc.Objects.AddInstanceObject(defIndex, newXf, attrs);
+                            if (newInstanceId != Guid.Empty)
+                            {
+                                _localToRemote.TryRemove(localId, out _);
+                                _remoteToLocal[idStr] = newInstanceId;
+                                _localToRemote[newInstanceId] = idStr;
+                            }
                             continue;
                         }
 
@@ -2532,7 +2547,7 @@ public class SyncEngine
     {
         RhinoApp.InvokeOnUiThread(() =>
         {
-            RhinoDoc? doc = _connectedDocSerialNumber != 0 ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber) : RhinoDoc.ActiveDoc;
+            RhinoDoc? doc = GetConnectedDoc();
             if (doc == null) return;
 
             // Idempotent: if we already have a page view with that name (e.g. our own add echoed back through the server), skip.
@@ -2585,7 +2600,7 @@ public class SyncEngine
     {
         RhinoApp.InvokeOnUiThread(() =>
         {
-            RhinoDoc? doc = _connectedDocSerialNumber != 0 ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber) : RhinoDoc.ActiveDoc;
+            RhinoDoc? doc = GetConnectedDoc();
             if (doc == null) return;
 
             _applyingRemoteLayout = true;
@@ -2634,7 +2649,7 @@ public class SyncEngine
     {
         RhinoApp.InvokeOnUiThread(() =>
         {
-            RhinoDoc? doc = _connectedDocSerialNumber != 0 ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber) : RhinoDoc.ActiveDoc;
+            RhinoDoc? doc = GetConnectedDoc();
             if (doc == null) return;
 
             _applyingRemoteLayout = true;
