@@ -451,6 +451,8 @@ namespace RhinoCollab.Plugin
                 {
                     _remoteLocks.Clear();
                     _myLocks.Clear();
+                    _pendingLockIds.Clear();
+                    _pendingUnlockIds.Clear();
                     _lockConduit.LockedObjects.Clear();
                     _skipEvents.Clear();
                     _pendingTransform = null;
@@ -562,8 +564,8 @@ namespace RhinoCollab.Plugin
 
         private void FlushPendingLocks()
         {
-            // While disconnected the queues are kept, not sent. They are flushed once a later
-            // selection change schedules a flush while connected.
+            // While not connected the queues are kept, not sent, until a disconnect empties them.
+            // They are flushed once a later selection change schedules a flush while connected.
             if (!Connection.IsConnected) return;
 
             var lockIds = new List<string>();
@@ -643,6 +645,7 @@ namespace RhinoCollab.Plugin
         private void OnDeselectAllObjects(object sender, RhinoDeselectAllObjectsEventArgs e)
         {
             if (!Connection.IsConnected || _receiving) return;
+            if (!IsConnectedDocument(e.Document)) return;
             if (_suppressLocks) return;
 
             // Every held lock is queued for unlock, and then the set is emptied, even when
@@ -664,7 +667,7 @@ namespace RhinoCollab.Plugin
             _lockConduit.LockedObjects[info.ObjectId] = info;
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
                 if (doc == null) return;
 
                 if (!_remoteToLocal.TryGetValue(info.ObjectId, out var localId)
@@ -978,7 +981,10 @@ namespace RhinoCollab.Plugin
                         try { File.Delete(pathToUpload); } catch { }
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    RhinoApp.WriteLine("[RhinoCollab] Upload failed: " + ex.Message + ". Local copy is at: " + pathToUpload);
+                }
                 try { await Connection.DisconnectAsync(); } catch { }
                 _disconnecting = false;
             });
@@ -987,8 +993,8 @@ namespace RhinoCollab.Plugin
         private LayerData BuildLayerData(Layer layer, string oldName = null)
         {
             // The parent is found by Guid in the active document, and the parent name is null for
-            // top-level layers. Receivers look the parent up by name, so renaming a parent changes
-            // what later messages point to.
+            // top-level layers. Names are full paths ("Parent::Child"), as receivers look layers up
+            // by full path, so renaming a parent changes what later messages point to.
             var doc = RhinoDoc.ActiveDoc;
             string parentName = null;
             if (layer.ParentLayerId != Guid.Empty && doc != null)
@@ -997,14 +1003,14 @@ namespace RhinoCollab.Plugin
                 {
                     if (candidate.Id == layer.ParentLayerId)
                     {
-                        parentName = candidate.Name;
+                        parentName = candidate.FullPath;
                         break;
                     }
                 }
             }
             return new LayerData
             {
-                LayerName = layer.Name,
+                LayerName = layer.FullPath,
                 OldLayerName = oldName,
                 ColorR = layer.Color.R,
                 ColorG = layer.Color.G,
@@ -1059,7 +1065,7 @@ namespace RhinoCollab.Plugin
                 if (layer == null) return;
                 // The old name is sent only when the name changed, so that receivers can find the
                 // layer under the name they still have.
-                var oldName = oldLayer != null && oldLayer.Name != layer.Name ? oldLayer.Name : null;
+                var oldName = oldLayer != null && oldLayer.FullPath != layer.FullPath ? oldLayer.FullPath : null;
                 var data = BuildLayerData(layer, oldName);
                 Task.Run(() => Connection.SendLayerModifiedAsync(data));
                 return;
@@ -1078,7 +1084,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
                 if (doc == null) return;
                 // A layer that already exists by name is not created again, which keeps repeated
                 // or replayed adds harmless.
@@ -1089,7 +1095,7 @@ namespace RhinoCollab.Plugin
                 {
                     var layer = new Layer
                     {
-                        Name = data.LayerName,
+                        Name = data.LayerName.Split("::").Last(),
                         Color = System.Drawing.Color.FromArgb(data.ColorR, data.ColorG, data.ColorB),
                         IsVisible = data.Visible,
                         IsLocked = data.Locked
@@ -1120,7 +1126,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
                 if (doc == null) return;
                 var index = doc.Layers.FindByFullPath(data.LayerName, -1);
                 // The current name is tried first and then the old name. This covers a rename the
@@ -1136,7 +1142,7 @@ namespace RhinoCollab.Plugin
                 try
                 {
                     var layer = doc.Layers[index];
-                    layer.Name = data.LayerName;
+                    layer.Name = data.LayerName.Split("::").Last();
                     layer.Color = System.Drawing.Color.FromArgb(data.ColorR, data.ColorG, data.ColorB);
                     layer.IsVisible = data.Visible;
                     layer.IsLocked = data.Locked;
@@ -1172,7 +1178,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
                 if (doc == null) return;
                 var index = doc.Layers.FindByFullPath(data.LayerName, -1);
                 if (index < 0) return;
@@ -1283,7 +1289,7 @@ namespace RhinoCollab.Plugin
             // The geometry is duplicated here, on the event thread, so that converting it to JSON
             // on the worker thread does not touch the live document object.
             var geometry = e.TheObject.Geometry.Duplicate();
-            var layerName = e.TheObject.Document?.Layers[e.TheObject.Attributes.LayerIndex]?.Name;
+            var layerName = e.TheObject.Document?.Layers[e.TheObject.Attributes.LayerIndex]?.FullPath;
             var remoteId = localId.ToString();
             _localToRemote[localId] = remoteId;
             _remoteToLocal[remoteId] = localId;
@@ -1325,7 +1331,7 @@ namespace RhinoCollab.Plugin
             var localId = e.ObjectId;
             var objectType = e.TheObject.ObjectType.ToString();
             var geometry = e.TheObject.Geometry.Duplicate();
-            var layerName = e.TheObject.Document?.Layers[e.TheObject.Attributes.LayerIndex]?.Name;
+            var layerName = e.TheObject.Document?.Layers[e.TheObject.Attributes.LayerIndex]?.FullPath;
             var remoteId = localId.ToString();
             // An undeleted object gets its own Guid string as the remote id again and is sent as
             // an add.
@@ -1376,7 +1382,7 @@ namespace RhinoCollab.Plugin
 
             var objectType = e.NewRhinoObject.ObjectType.ToString();
             var geometry = e.NewRhinoObject.Geometry.Duplicate();
-            var layerName = e.NewRhinoObject.Document?.Layers[e.NewRhinoObject.Attributes.LayerIndex]?.Name;
+            var layerName = e.NewRhinoObject.Document?.Layers[e.NewRhinoObject.Attributes.LayerIndex]?.FullPath;
             var capturedRemoteId = remoteId;
 
             Task.Run(async () =>
@@ -1401,7 +1407,7 @@ namespace RhinoCollab.Plugin
 
             var objectType = e.RhinoObject.ObjectType.ToString();
             var geometry = e.RhinoObject.Geometry.Duplicate();
-            var layerName = e.Document?.Layers[e.NewAttributes.LayerIndex]?.Name;
+            var layerName = e.Document?.Layers[e.NewAttributes.LayerIndex]?.FullPath;
 
             Task.Run(async () =>
             {
@@ -1420,7 +1426,7 @@ namespace RhinoCollab.Plugin
             {
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
-                    if (RhinoDoc.ActiveDoc?.Objects.FindId(existingLocalId) != null) return;
+                    if (RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)?.Objects.FindId(existingLocalId) != null) return;
                     _remoteToLocal.TryRemove(data.ObjectId, out _);
                     _localToRemote.TryRemove(existingLocalId, out _);
                     ApplyRemoteAdd(data);
@@ -1439,7 +1445,7 @@ namespace RhinoCollab.Plugin
 
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
                 if (doc == null) return;
 
                 var attributes = new ObjectAttributes();
@@ -1448,18 +1454,18 @@ namespace RhinoCollab.Plugin
                 // object.
                 if (Guid.TryParse(data.ObjectId, out var objectId))
                     attributes.ObjectId = objectId;
-                if (data.LayerName != null)
-                {
-                    var layerIndex = doc.Layers.FindByFullPath(data.LayerName, -1);
-                    if (layerIndex < 0)
-                        layerIndex = doc.Layers.Add(new Layer { Name = data.LayerName });
-                    if (layerIndex >= 0)
-                        attributes.LayerIndex = layerIndex;
-                }
 
                 _receiving = true;
                 try
                 {
+                    if (data.LayerName != null)
+                    {
+                        var layerIndex = doc.Layers.FindByFullPath(data.LayerName, -1);
+                        if (layerIndex < 0)
+                            layerIndex = doc.Layers.Add(new Layer { Name = data.LayerName });
+                        if (layerIndex >= 0)
+                            attributes.LayerIndex = layerIndex;
+                    }
                     // A Guid.Empty result means the add failed. In that case no mapping is
                     // recorded.
                     var localId = doc.Objects.Add(geometry, attributes);
@@ -1485,7 +1491,7 @@ namespace RhinoCollab.Plugin
             _lockConduit.LockedObjects.TryRemove(objectId, out _);
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.ActiveDoc;
+                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
                 if (doc == null) return;
                 // The mapping is tried first and then the id as a Guid. If neither finds an
                 // object, the delete is ignored.
@@ -1524,7 +1530,7 @@ namespace RhinoCollab.Plugin
 
         private void ApplyRemoteModify(RhinoObjectData data, GeometryBase geometry)
         {
-            var doc = RhinoDoc.ActiveDoc;
+            var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
             if (doc == null) return;
 
             var localId = Guid.Empty;
@@ -1544,18 +1550,17 @@ namespace RhinoCollab.Plugin
             }
 
             var layerIndex = -1;
-            if (data.LayerName != null)
-            {
-                layerIndex = doc.Layers.FindByFullPath(data.LayerName, -1);
-                // A layer name that cannot be found creates a plain layer with that name. Colour
-                // and parent come later, through layer events, if at all.
-                if (layerIndex < 0)
-                    layerIndex = doc.Layers.Add(new Layer { Name = data.LayerName });
-            }
-
             _receiving = true;
             try
             {
+                if (data.LayerName != null)
+                {
+                    layerIndex = doc.Layers.FindByFullPath(data.LayerName, -1);
+                    // A layer name that cannot be found creates a plain layer with that name. Colour
+                    // and parent come later, through layer events, if at all.
+                    if (layerIndex < 0)
+                        layerIndex = doc.Layers.Add(new Layer { Name = data.LayerName });
+                }
                 if (existing != null)
                 {
                     var replaced = false;
@@ -1624,7 +1629,7 @@ namespace RhinoCollab.Plugin
                 // Transforms apply to the bound document, not whichever one is active.
                 var doc = _connectedDocSerialNumber != 0u
                     ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)
-                    : RhinoDoc.ActiveDoc;
+                    : null;
                 if (doc == null) return;
 
                 // The matrix starts as identity, and then every one of the 16 cells is
@@ -1810,7 +1815,7 @@ namespace RhinoCollab.Plugin
             {
                 var doc = _connectedDocSerialNumber != 0u
                     ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)
-                    : RhinoDoc.ActiveDoc;
+                    : null;
                 if (doc == null) return;
 
                 try
@@ -1860,7 +1865,7 @@ namespace RhinoCollab.Plugin
             {
                 var doc = _connectedDocSerialNumber != 0u
                     ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)
-                    : RhinoDoc.ActiveDoc;
+                    : null;
                 if (doc == null) return;
 
                 _applyingRemoteLayout = true;
@@ -1908,7 +1913,7 @@ namespace RhinoCollab.Plugin
             {
                 var doc = _connectedDocSerialNumber != 0u
                     ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)
-                    : RhinoDoc.ActiveDoc;
+                    : null;
                 if (doc == null) return;
 
                 _applyingRemoteLayout = true;
@@ -1947,7 +1952,7 @@ namespace RhinoCollab.Plugin
                 // here. This catches deselections that no event reported.
                 if (Connection.IsConnected && !_disconnecting && _myLocks.Count > 0)
                 {
-                    var doc = RhinoDoc.ActiveDoc;
+                    var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
                     if (doc != null)
                     {
                         foreach (var remoteId in _myLocks.Keys.ToArray())

@@ -52,6 +52,9 @@ namespace Rhino.DocObjects
         public bool IsVisible { get; set; } = true;
         public bool IsLocked { get; set; }
         public Guid ParentLayerId { get; set; }
+        /// <summary>"Parent::Child" for a child layer of a document; the name alone for a layer of none.</summary>
+        public string FullPath => Table?.FullPath(this) ?? Name;
+        internal Tables.LayerTable Table { get; set; }
         internal bool Deleted { get; set; }
         internal Layer Duplicate() => (Layer)MemberwiseClone();
     }

@@ -139,7 +139,7 @@ namespace Rhino.DocObjects.Tables
         private readonly RhinoDoc _doc;
         private readonly List<Layer> _layers = new() { new Layer { Name = "Default" } };
 
-        internal LayerTable(RhinoDoc doc) { _doc = doc; }
+        internal LayerTable(RhinoDoc doc) { _doc = doc; _layers[0].Table = this; }
 
         public Layer this[int index] => index >= 0 && index < _layers.Count ? _layers[index].Duplicate() : null;
 
@@ -168,6 +168,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (string.IsNullOrEmpty(layer?.Name) || NameTaken(layer, -1)) return -1;
             var stored = layer.Duplicate();
+            stored.Table = this;
             if (_layers.Any(l => l.Id == stored.Id)) stored.Id = Guid.NewGuid();
             _layers.Add(stored);
             RhinoDoc.RaiseLayer(new LayerTableEventArgs(_doc, LayerTableEventType.Added, null, stored.Duplicate()));
@@ -181,6 +182,7 @@ namespace Rhino.DocObjects.Tables
             var old = _layers[layerIndex];
             var stored = newSettings.Duplicate();
             stored.Id = old.Id;
+            stored.Table = this;
             _layers[layerIndex] = stored;
             RhinoDoc.RaiseLayer(new LayerTableEventArgs(_doc, LayerTableEventType.Modified, old.Duplicate(), stored.Duplicate()));
             // Hiding or locking a layer deselects its objects.

@@ -32,8 +32,9 @@ public class ObjectSyncTests(HostFixture host) : HostTest(host)
         Run("SetStart 8,0,0");
         Assert.True(Pump(() => peer.Of<RhinoObjectData>("ObjectModified").Any(m => MaxX(m) == 8)));
         Run("NewLayer Walls");
-        Run("ChangeLayer Walls");
-        Assert.True(Pump(() => peer.Of<RhinoObjectData>("ObjectModified").Any(m => m.LayerName == "Walls" && m.ObjectId == id)));
+        Run("NewLayer Glass Walls");
+        Run("ChangeLayer Walls::Glass");
+        Assert.True(Pump(() => peer.Of<RhinoObjectData>("ObjectModified").Any(m => m.LayerName == "Walls::Glass" && m.ObjectId == id)));
 
         Run("Delete");
         Assert.True(Pump(() => peer.Of<string>("ObjectDeleted").Contains(id)));
@@ -64,6 +65,8 @@ public class ObjectSyncTests(HostFixture host) : HostTest(host)
         Connect();
         using var peer = JoinPeer();
         var id = Guid.NewGuid();
+        // Another document is active: the changes still go to the bound one.
+        Rhino.RhinoDoc.NewDocument();
 
         Task.Run(() => peer.Connection.SendObjectAddedAsync(Line(id.ToString(), 2, "Roof"))).Wait();
         Assert.True(Pump(() => Doc.Objects.FindId(id) != null));

@@ -44,6 +44,19 @@ public class SessionEndTests(HostFixture host) : HostTest(host)
     }
 
     [Fact]
+    public void A_failed_upload_on_closing_the_bound_document_is_printed()
+    {
+        Connect();
+        // The server can't write the project's file where a folder stands.
+        Directory.CreateDirectory(Uploaded);
+
+        Doc.Close();
+        Assert.True(Pump(() => !Plugin.Connection.IsConnected && Printed.Any(l => l.StartsWith("[RhinoCollab] Upload failed: "))));
+        Assert.True(File.Exists(Snapshot));
+        File.Delete(Snapshot);
+    }
+
+    [Fact]
     public void Signing_in_again_elsewhere_kicks_this_session_which_saves_disconnects_and_closes()
     {
         Connect();

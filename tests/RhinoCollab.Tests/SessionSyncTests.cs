@@ -80,14 +80,14 @@ public class SessionSyncTests(HostFixture host) : HostTest(host)
 
         // Each change is sent from a task of its own, so they may arrive in any order.
         Assert.True(Pump(() => peer.Of<LayerData>("LayerAdded").Count() == 4 && peer.Of<LayerData>("LayerModified").Count() == 5));
-        Assert.Equal(new[] { "Glass", "Glass", "Roof", "Walls" }, peer.Of<LayerData>("LayerAdded").Select(l => l.LayerName).Order());
+        Assert.Equal(new[] { "Facade::Glass", "Roof", "Roof::Glass", "Walls" }, peer.Of<LayerData>("LayerAdded").Select(l => l.LayerName).Order());
         var modified = peer.Of<LayerData>("LayerModified").ToList();
         Assert.Contains(modified, m => m.LayerName == "Walls" && m.ColorR == 255 && m.Visible);
         Assert.Contains(modified, m => m.LayerName == "Walls" && !m.Visible && !m.Locked);
         Assert.Contains(modified, m => m.LayerName == "Walls" && m.Locked);
         Assert.Contains(modified, m => m.LayerName == "Facade" && m.OldLayerName == "Walls");
-        Assert.Contains(modified, m => m.LayerName == "Glass" && m.ParentLayerName == "Roof");
-        Assert.Equal("Glass", peer.Of<LayerData>("LayerDeleted").Single().LayerName);
+        Assert.Contains(modified, m => m.LayerName == "Roof::Glass" && m.ParentLayerName == "Roof" && m.OldLayerName == "Facade::Glass");
+        Assert.Equal("Roof::Glass", peer.Of<LayerData>("LayerDeleted").Single().LayerName);
     }
 
     [Fact]
@@ -99,6 +99,12 @@ public class SessionSyncTests(HostFixture host) : HostTest(host)
         Task.Run(() => peer.Connection.SendLayerAddedAsync(new LayerData { LayerName = "Site", ColorG = 128, Visible = true })).Wait();
         Assert.True(Pump(() => Doc.Layers.FindByFullPath("Site", -1) >= 0));
         Assert.Equal(128, Doc.Layers[Doc.Layers.FindByFullPath("Site", -1)].Color.G);
+        // A sub-layer comes by its full path and is named by its last part.
+        Task.Run(() => peer.Connection.SendLayerAddedAsync(new LayerData { LayerName = "Site::Trees", ParentLayerName = "Site", Visible = true })).Wait();
+        Assert.True(Pump(() => Doc.Layers.FindByFullPath("Site::Trees", -1) >= 0));
+        Assert.Equal("Trees", Doc.Layers[Doc.Layers.FindByFullPath("Site::Trees", -1)].Name);
+        Task.Run(() => peer.Connection.SendLayerModifiedAsync(new LayerData { LayerName = "Site::Shrubs", OldLayerName = "Site::Trees", ParentLayerName = "Site", Visible = true })).Wait();
+        Assert.True(Pump(() => Doc.Layers.FindByFullPath("Site::Shrubs", -1) >= 0));
         Task.Run(() => peer.Connection.SendLayerModifiedAsync(new LayerData { LayerName = "Plot", OldLayerName = "Site", Visible = false })).Wait();
         Assert.True(Pump(() => Doc.Layers.FindByFullPath("Plot", -1) >= 0));
         Assert.False(Doc.Layers[Doc.Layers.FindByFullPath("Plot", -1)].IsVisible);
