@@ -198,6 +198,10 @@ namespace RhinoCollab.Plugin
             return doc != null && doc.RuntimeSerialNumber == _connectedDocSerialNumber;
         }
 
+        /// <summary>The bound document, or null when none is bound: remote changes go to it alone.</summary>
+        private RhinoDoc GetConnectedDoc() =>
+            _connectedDocSerialNumber == 0u ? null : RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+
         public void SetLockConduitEnabled(bool enabled)
         {
             _lockConduit.Enabled = enabled;
@@ -667,7 +671,7 @@ namespace RhinoCollab.Plugin
             _lockConduit.LockedObjects[info.ObjectId] = info;
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
 
                 if (!_remoteToLocal.TryGetValue(info.ObjectId, out var localId)
@@ -1084,7 +1088,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
                 // A layer that already exists by name is not created again, which keeps repeated
                 // or replayed adds harmless.
@@ -1126,7 +1130,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
                 var index = doc.Layers.FindByFullPath(data.LayerName, -1);
                 // The current name is tried first and then the old name. This covers a rename the
@@ -1178,7 +1182,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
                 var index = doc.Layers.FindByFullPath(data.LayerName, -1);
                 if (index < 0) return;
@@ -1426,7 +1430,7 @@ namespace RhinoCollab.Plugin
             {
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
-                    if (RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)?.Objects.FindId(existingLocalId) != null) return;
+                    if (GetConnectedDoc()?.Objects.FindId(existingLocalId) != null) return;
                     _remoteToLocal.TryRemove(data.ObjectId, out _);
                     _localToRemote.TryRemove(existingLocalId, out _);
                     ApplyRemoteAdd(data);
@@ -1445,7 +1449,7 @@ namespace RhinoCollab.Plugin
 
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
 
                 var attributes = new ObjectAttributes();
@@ -1491,7 +1495,7 @@ namespace RhinoCollab.Plugin
             _lockConduit.LockedObjects.TryRemove(objectId, out _);
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
                 // The mapping is tried first and then the id as a Guid. If neither finds an
                 // object, the delete is ignored.
@@ -1530,7 +1534,7 @@ namespace RhinoCollab.Plugin
 
         private void ApplyRemoteModify(RhinoObjectData data, GeometryBase geometry)
         {
-            var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+            var doc = GetConnectedDoc();
             if (doc == null) return;
 
             var localId = Guid.Empty;
@@ -1627,9 +1631,7 @@ namespace RhinoCollab.Plugin
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
                 // Transforms apply to the bound document, not whichever one is active.
-                var doc = _connectedDocSerialNumber != 0u
-                    ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)
-                    : null;
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
 
                 // The matrix starts as identity, and then every one of the 16 cells is
@@ -1813,9 +1815,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = _connectedDocSerialNumber != 0u
-                    ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)
-                    : null;
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
 
                 try
@@ -1863,9 +1863,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = _connectedDocSerialNumber != 0u
-                    ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)
-                    : null;
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
 
                 _applyingRemoteLayout = true;
@@ -1911,9 +1909,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                var doc = _connectedDocSerialNumber != 0u
-                    ? RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber)
-                    : null;
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
 
                 _applyingRemoteLayout = true;
@@ -1952,7 +1948,7 @@ namespace RhinoCollab.Plugin
                 // here. This catches deselections that no event reported.
                 if (Connection.IsConnected && !_disconnecting && _myLocks.Count > 0)
                 {
-                    var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+                    var doc = GetConnectedDoc();
                     if (doc != null)
                     {
                         foreach (var remoteId in _myLocks.Keys.ToArray())
