@@ -7,7 +7,7 @@ internal static class CollabPaths
     private const string FolderName = "RhinoCollab";
 
     /// <summary>
-    /// Hard cap on how many recovery copies (A.4) are kept per project — oldest
+    /// Hard cap on how many recovery copies are kept per project — oldest
     /// beyond this get deleted. Stops a project with a pathologically long
     /// offline run from eventually eating gigabytes of disk just from its own
     /// crash rescues.
@@ -57,7 +57,7 @@ internal static class CollabPaths
     public static string CacheDir { get; } = Path.Combine(BuildAppDataDir(), "cache");
 
     /// <summary>
-    /// Pre-A.1 location (%TEMP%, wiped on reboot). Only ever swept,
+    /// The earlier location (%TEMP%, wiped on reboot). Only ever swept,
     /// never written — see <see cref="SweepLegacyTemp"/> / <see cref="SweepAtStartup"/>.
     /// </summary>
     public static string LegacyTempDir { get; } = Path.Combine(Path.GetTempPath(), FolderName);
@@ -77,7 +77,7 @@ internal static class CollabPaths
     }
 
     /// <summary>
-    /// Promotes a leftover snapshot found at startup (A.4): the previous
+    /// Promotes a leftover snapshot found at startup: the previous
     /// session's final offline state into a clearly-labeled recovery copy
     /// next to the user's real projects.
     /// </summary>
@@ -168,7 +168,7 @@ internal static class CollabPaths
     }
 
     /// <summary>
-    /// The pre-A.1 temp folder. Session scratch files and anything older than
+    /// The earlier temp folder. Session scratch files and anything older than
     /// <see cref="LegacyMaxAge"/> are deleted, except files open in Rhino.
     /// </summary>
     private static void SweepLegacyTemp()
