@@ -691,7 +691,6 @@ public class CollabConnection : IAsyncDisposable
                 // If disposal takes longer than 3 s, it keeps running in the background while
                 // DisconnectAsync goes on and returns.
                 await Task.WhenAny(disposeTask, Task.Delay(3000));
-                _ = disposeTask;
             }
             catch { }
         }

@@ -609,10 +609,9 @@ namespace RhinoCollab.Plugin
                 // thread. It is never added to _myLocks.
                 if (_remoteLocks.TryGetValue(remoteId, out _))
                 {
-                    var capturedObj = obj;
                     RhinoApp.InvokeOnUiThread(new Action(() =>
                     {
-                        capturedObj.Select(false);
+                        obj.Select(false);
                         RhinoDoc.ActiveDoc?.Views.Redraw();
                     }));
                 }
@@ -895,8 +894,6 @@ namespace RhinoCollab.Plugin
 
                 try { await Connection.DisconnectAsync(); } catch { }
 
-                var finalPath = pathToUpload;
-                var finalSucceeded = uploadSucceeded;
                 RhinoApp.InvokeOnUiThread(new Action(() =>
                 {
                     try
@@ -917,9 +914,9 @@ namespace RhinoCollab.Plugin
                             RhinoApp.WriteLine("[RhinoCollab] Close error: " + ex.Message);
                         }
                         // The snapshot is deleted only after a confirmed upload.
-                        if (finalSucceeded && finalPath != null)
+                        if (uploadSucceeded && pathToUpload != null)
                         {
-                            try { File.Delete(finalPath); } catch { }
+                            try { File.Delete(pathToUpload); } catch { }
                         }
                     }
                     finally
@@ -974,20 +971,19 @@ namespace RhinoCollab.Plugin
             // sent.
             _connectedDocSerialNumber = 0u;
 
-            var pathToUpload = path;
             Task.Run(async () =>
             {
                 try
                 {
-                    if (pathToUpload != null && File.Exists(pathToUpload))
+                    if (path != null && File.Exists(path))
                     {
-                        await Connection.SaveProjectFileAsync(pathToUpload);
-                        try { File.Delete(pathToUpload); } catch { }
+                        await Connection.SaveProjectFileAsync(path);
+                        try { File.Delete(path); } catch { }
                     }
                 }
                 catch (Exception ex)
                 {
-                    RhinoApp.WriteLine("[RhinoCollab] Upload failed: " + ex.Message + ". Local copy is at: " + pathToUpload);
+                    RhinoApp.WriteLine("[RhinoCollab] Upload failed: " + ex.Message + ". Local copy is at: " + path);
                 }
                 try { await Connection.DisconnectAsync(); } catch { }
                 _disconnecting = false;
@@ -1387,13 +1383,12 @@ namespace RhinoCollab.Plugin
             var objectType = e.NewRhinoObject.ObjectType.ToString();
             var geometry = e.NewRhinoObject.Geometry.Duplicate();
             var layerName = e.NewRhinoObject.Document?.Layers[e.NewRhinoObject.Attributes.LayerIndex]?.FullPath;
-            var capturedRemoteId = remoteId;
 
             Task.Run(async () =>
             {
                 var json = geometry.ToJSON(null) ?? "";
                 if (string.IsNullOrEmpty(json)) return;
-                var data = new RhinoObjectData { ObjectId = capturedRemoteId, ObjectType = objectType, GeometryJson = json, LayerName = layerName };
+                var data = new RhinoObjectData { ObjectId = remoteId, ObjectType = objectType, GeometryJson = json, LayerName = layerName };
                 await Connection.SendObjectModifiedAsync(data);
             });
         }

@@ -463,13 +463,11 @@ public class SyncEngine
             if (_remoteLocks.TryGetValue(remoteId, out var existingLock))
             {
                 // Deselect and tell the user
-                var capturedObj = rhinoObj;
-                var capturedInfo = existingLock;
                 RhinoApp.InvokeOnUiThread(() =>
                 {
-                    capturedObj.Select(false);
+                    rhinoObj.Select(false);
                     GetConnectedDoc()?.Views.Redraw();
-                    RhinoApp.WriteLine($"[RhinoCollab] {capturedInfo.UserColor} Object locked by {capturedInfo.Username}");
+                    RhinoApp.WriteLine($"[RhinoCollab] {existingLock.UserColor} Object locked by {existingLock.Username}");
                 });
                 continue;
             }
@@ -1622,18 +1620,17 @@ public class SyncEngine
         if (e.NewRhinoObject is InstanceObject inew && inew.InstanceDefinition != null)
         {
             string sharedDef = EnsureDefinitionSynced(inew.InstanceDefinition, e.NewRhinoObject.Document);
-            Transform xf = ((InstanceReferenceGeometry)((RhinoObject)inew).Geometry).Xform;
+            Transform xf = ((InstanceReferenceGeometry)inew.Geometry).Xform;
             string instJson = SerializeInstance(sharedDef, xf);
-            var capturedRemoteId2 = remoteId;
-            string? layerName2 = e.NewRhinoObject.Document?.Layers[e.NewRhinoObject.Attributes.LayerIndex]?.FullPath;
+            string? instanceLayerName = e.NewRhinoObject.Document?.Layers[e.NewRhinoObject.Attributes.LayerIndex]?.FullPath;
             _ = Task.Run(async () =>
             {
                 await Connection.SendObjectModifiedAsync(new RhinoObjectData
                 {
-                    ObjectId = capturedRemoteId2,
+                    ObjectId = remoteId,
                     ObjectType = "InstanceReference",
                     GeometryJson = instJson,
-                    LayerName = layerName2,
+                    LayerName = instanceLayerName,
                 });
             });
             return;
@@ -1643,7 +1640,6 @@ public class SyncEngine
         var geometry = e.NewRhinoObject.Geometry.Duplicate();
         string? layerName = e.NewRhinoObject.Document?.Layers[e.NewRhinoObject.Attributes.LayerIndex]?.FullPath;
 
-        var capturedRemoteId = remoteId;
         _ = Task.Run(async () =>
         {
             string json = geometry.ToJSON(null) ?? "";
@@ -1651,7 +1647,7 @@ public class SyncEngine
 
             var data = new RhinoObjectData
             {
-                ObjectId = capturedRemoteId,
+                ObjectId = remoteId,
                 ObjectType = objectType,
                 GeometryJson = json,
                 LayerName = layerName,
@@ -2118,16 +2114,15 @@ public class SyncEngine
             return;
         }
 
-        var capturedData = data;
         _ = Task.Run(() =>
         {
-            var obj = CommonObject.FromJSON(capturedData.GeometryJson);
+            var obj = CommonObject.FromJSON(data.GeometryJson);
             var geometry = obj as GeometryBase;
             if (geometry == null) return;
 
             RhinoApp.InvokeOnUiThread(() =>
             {
-                ApplyRemoteModify(capturedData, geometry);
+                ApplyRemoteModify(data, geometry);
             });
         });
     }
