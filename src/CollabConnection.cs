@@ -180,8 +180,8 @@ public class CollabConnection : IAsyncDisposable
         }
 
         var body = await response.Content.ReadAsStringAsync();
-        var doc2 = System.Text.Json.JsonDocument.Parse(body);
-        var root = doc2.RootElement;
+        var bodyDoc = System.Text.Json.JsonDocument.Parse(body);
+        var root = bodyDoc.RootElement;
         // A successful response must contain "token" and a "user" object with id, email, name and
         // role. If any property is missing, GetProperty throws KeyNotFoundException.
         var user = root.GetProperty("user");

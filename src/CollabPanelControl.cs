@@ -333,7 +333,7 @@ public class CollabPanelControl : Panel
     private static Color GetAvatarColor(string name)
     {
         // An empty or null name gets the first palette colour without hashing.
-        if (string.IsNullOrEmpty(name)) return Color.FromArgb(75, 101, 245, 255);
+        if (string.IsNullOrEmpty(name)) return Prism;
         var colors = new[]
         {
             Color.FromArgb(75, 101, 245, 255), Color.FromArgb(245, 158, 11, 255),

@@ -154,13 +154,10 @@ public class LiveStatusBar : Drawable
             {
                 // A stronger wash while pressed than on hover.
                 int a = _press ? 42 : 24;
-                var wash = Color.FromArgb((int)(danger.R * 255f), (int)(danger.G * 255f), (int)(danger.B * 255f), a);
-                g.FillPath(wash, bp);
+                g.FillPath(Alpha(danger, a), bp);
             }
-            var border = danger;
-            var labelClr = danger;
-            using (var borderPen = new Pen(border, 1f)) g.DrawPath(borderPen, bp);
-            g.DrawText(btnFont, labelClr, x + 14f, y + (30f - bm.Height) / 2f, btnText);
+            using (var borderPen = new Pen(danger, 1f)) g.DrawPath(borderPen, bp);
+            g.DrawText(btnFont, danger, x + 14f, y + (30f - bm.Height) / 2f, btnText);
         }
         else
         {

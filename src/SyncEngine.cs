@@ -2028,8 +2028,8 @@ public class SyncEngine
                 var attrs = new ObjectAttributes();
                 if (preserved != Guid.Empty)
                     attrs.ObjectId = preserved;
-                else if (Guid.TryParse(data.ObjectId, out var g2))
-                    attrs.ObjectId = g2;
+                else if (Guid.TryParse(data.ObjectId, out var objectGuid))
+                    attrs.ObjectId = objectGuid;
                 int layerIndex = ResolveLayer(doc, data.LayerName);
                 if (layerIndex >= 0) attrs.LayerIndex = layerIndex;
 

@@ -49,7 +49,7 @@ public class UserCardView : Drawable
         g.FillPath(_avatar, avatarPath);
         var initFont = BrandFont.Text(12, semibold: true);
         var initSize = g.MeasureString(initFont, _initial);
-        g.DrawText(initFont, Colors.White, 0 + (av - initSize.Width) / 2f, avTop + (av - initSize.Height) / 2f, _initial);
+        g.DrawText(initFont, Colors.White, (av - initSize.Width) / 2f, avTop + (av - initSize.Height) / 2f, _initial);
 
         // Role badge flush with the right edge
         float rightLimit = w;
@@ -91,7 +91,7 @@ public class UserCardView : Drawable
             float nameW = g.MeasureString(font, _name).Width;
             // "(you)" is shifted down by the difference in line heights so it sits on the bottom
             // of the name line rather than its top.
-            g.DrawText(sub, DesignTokens.TextTertiary, textLeft + nameW + 5f, blockTop + (hName - g.MeasureString(sub, "Xg").Height), "(you)");
+            g.DrawText(sub, DesignTokens.TextTertiary, textLeft + nameW + 5f, blockTop + (hName - hSub), "(you)");
         }
         g.DrawText(sub, _statusColor, textLeft, blockTop + hName + 2, _status);
     }
