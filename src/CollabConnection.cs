@@ -27,6 +27,10 @@ public class CollabConnection : IAsyncDisposable
     // --- Offline queue ---
 
     private readonly System.Collections.Concurrent.ConcurrentQueue<QueuedOperation> _pendingOps = new();
+    /// <summary>
+    /// The offline queue holds at most 500 operations; once full, EnqueueOp returns without adding,
+    /// so further edits are lost rather than sent later.
+    /// </summary>
     private const int MaxQueueSize = 500;
 
     public int PendingOpsCount => _pendingOps.Count;
@@ -114,10 +118,6 @@ public class CollabConnection : IAsyncDisposable
     public event Action<CameraData>? CameraUpdated;
     public event Action<UserInfo>? UserIdentityReceived;
     public event Action<UserInfo>? UserJoined;
-    /// <summary>
-    /// The offline queue holds at most 500 operations; once full, EnqueueOp returns without adding,
-    /// so further edits are lost rather than sent later.
-    /// </summary>
     public event Action<UserInfo>? UserLeft;
     public event Action<LockInfo>? ObjectLocked;
     public event Action<string>? ObjectUnlocked;
