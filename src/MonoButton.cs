@@ -110,7 +110,8 @@ public class MonoButton : Drawable
         g.AntiAlias = true;
         var path = GraphicsPath.GetRoundRect(new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1, r.Height - 1), 5f);
         if (fill.A > 0) g.FillPath(fill, path);
-        if (border.A > 0) g.DrawPath(new Pen(border, 1f), path);
+        if (border.A > 0)
+            using (var pen = new Pen(border, 1f)) g.DrawPath(pen, path);
         var f = BrandFont.TextMediumWeight(12.5f);
         var sz = g.MeasureString(f, label);
         var tx = r.X + (float)System.Math.Round((r.Width - sz.Width) / 2f);
