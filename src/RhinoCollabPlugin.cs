@@ -1973,8 +1973,7 @@ namespace RhinoCollab.Plugin
         {
             RhinoApp.InvokeOnUiThread(new Action(() =>
             {
-                if (_connectedDocSerialNumber == 0u) return;
-                var doc = RhinoDoc.FromRuntimeSerialNumber(_connectedDocSerialNumber);
+                var doc = GetConnectedDoc();
                 if (doc == null) return;
 
                 _receiving = true;
