@@ -79,12 +79,15 @@ public abstract class HostTest : IDisposable
         RhinoHost.Run(TimeSpan.FromMilliseconds(100));
     }
 
-    /// <summary>CollabConnect as a user types it, then the replay.</summary>
+    /// <summary>CollabConnect as a user types it, then the replay: also when a join came before.</summary>
     protected void Connect(string user = "alice", string project = "Tower")
     {
+        var replays = Replays;
         Run($"CollabConnect {Server.Url} {user}@example.com {user}-pass {project}");
-        Assert.True(Pump(() => Printed.Contains("[RhinoCollab] Sync reconciliation complete.")), string.Join("\n", Printed));
+        Assert.True(Pump(() => Replays > replays), string.Join("\n", Printed));
     }
+
+    protected int Replays => Printed.Count(l => l == "[RhinoCollab] Sync reconciliation complete.");
 
     protected Peer JoinPeer(string user = "bob", string project = "Tower") => Peer.Join(Server.Url, user, project);
 

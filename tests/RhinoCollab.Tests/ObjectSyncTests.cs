@@ -142,9 +142,9 @@ public class ObjectSyncTests(HostFixture host) : HostTest(host)
         Assert.True(Pump(() => Doc.Objects.Count() == 2));
         Task.Run(() => Plugin.Connection.DisconnectAsync()).Wait();
         Connect();
-        Assert.True(Pump(() => Printed.Count(l => l == "[RhinoCollab] Sync reconciliation complete.") == 2));
-        Pump(() => false, 0.3);
+        Pump(() => false, 0.5);
 
         Assert.Equal(2, Doc.Objects.Count());
+        Assert.Equal(2, Replays);
     }
 }

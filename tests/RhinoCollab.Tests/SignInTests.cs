@@ -26,8 +26,7 @@ public class SignInTests(HostFixture host) : HostTest(host)
         Assert.Equal("Walls", Doc.Layers[obj.Attributes.LayerIndex].Name);
 
         // Signing in again replaces the connection: the old one is not left to be kicked.
-        Run($"CollabConnect {Server.Url} alice@example.com alice-pass Tower");
-        Assert.True(Pump(() => Printed.Count(l => l == "[RhinoCollab] Sync reconciliation complete.") == 2));
+        Connect();
         Pump(() => false, 1);
         Assert.True(Plugin.Connection.IsConnected);
         Assert.Contains(Doc, Rhino.RhinoDoc.OpenDocuments());
